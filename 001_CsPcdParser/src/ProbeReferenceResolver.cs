@@ -360,10 +360,11 @@ internal static class ProbeReferenceResolver
         return new PrbTipPosition
         {
             Name = tip.Name,
-            A = tip.A,
-            B = tip.B,
-            C = tip.C,
+            AngleA = tip.AngleA,
+            AngleB = tip.AngleB,
+            AngleC = tip.AngleC,
             TipIndex = tip.TipIndex,
+            ConnectionIndex = tip.ConnectionIndex,
             StylusName = tip.StylusName,
             Diameter = tip.Diameter,
             Offset = new TipOffset
@@ -451,7 +452,7 @@ internal static class ProbeReferenceResolver
             return tip.Name;
         }
 
-        return $"{tip.TipIndex}|{tip.A}|{tip.B}|{tip.C}|{tip.StylusName}";
+        return $"{tip.TipIndex}|{tip.AngleA}|{tip.AngleB}|{tip.AngleC}|{tip.StylusName}";
     }
 
     /// <summary>
@@ -465,19 +466,19 @@ internal static class ProbeReferenceResolver
             target.Name = source.Name;
         }
 
-        if (target.A == null)
+        if (target.AngleA == null)
         {
-            target.A = source.A;
+            target.AngleA = source.AngleA;
         }
 
-        if (target.B == null)
+        if (target.AngleB == null)
         {
-            target.B = source.B;
+            target.AngleB = source.AngleB;
         }
 
-        if (target.C == null)
+        if (target.AngleC == null)
         {
-            target.C = source.C;
+            target.AngleC = source.AngleC;
         }
 
         if (target.TipIndex == null)
@@ -525,9 +526,9 @@ internal static class ProbeReferenceResolver
             target.Offset.Z = source.Offset.Z;
         }
 
-        // Calibration status is replaced only while the target's status is Unknown, so a known
+        // Calibration status is replaced only while the target's status is None, so a known
         // status from an earlier file is kept.
-        if (target.CalibrationStatus == PrbTipCalibStatus.Unknown)
+        if (target.CalibrationStatus == CalibrationStatus.None)
         {
             target.CalibrationStatus = source.CalibrationStatus;
         }

@@ -143,6 +143,11 @@ namespace CsPcdParser.ProbeParser
         public int SortIndex => TipIndex ?? int.MaxValue;
 
         /// <summary>
+        /// One-based index of the connection the tip sits on, if read from the file.
+        /// </summary>
+        public int? ConnectionIndex { get; set; }
+
+        /// <summary>
         /// Probe diameter (mm). Can sometimes be zero (not measured).
         /// </summary>
         public double? Diameter { get; set; }

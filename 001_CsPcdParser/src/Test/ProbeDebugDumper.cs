@@ -283,32 +283,32 @@ public static class ProbeDebugDumper
     /// </summary>
     private static string BuildAngleText(PrbTipPosition tip)
     {
-        var hasA = tip.A.HasValue;
-        var hasB = tip.B.HasValue;
-        var hasC = tip.C.HasValue;
+        var hasA = tip.AngleA.HasValue;
+        var hasB = tip.AngleB.HasValue;
+        var hasC = tip.AngleC.HasValue;
         if (hasA && hasB && hasC)
         {
-            return FormattableString.Invariant($"A={tip.A} B={tip.B} C={tip.C}");
+            return FormattableString.Invariant($"A={tip.AngleA} B={tip.AngleB} C={tip.AngleC}");
         }
 
         if (hasA && hasB)
         {
-            return FormattableString.Invariant($"A={tip.A} B={tip.B}");
+            return FormattableString.Invariant($"A={tip.AngleA} B={tip.AngleB}");
         }
 
         if (hasA)
         {
-            return FormattableString.Invariant($"A={tip.A}");
+            return FormattableString.Invariant($"A={tip.AngleA}");
         }
 
         if (hasB)
         {
-            return FormattableString.Invariant($"B={tip.B}");
+            return FormattableString.Invariant($"B={tip.AngleB}");
         }
 
         if (hasC)
         {
-            return FormattableString.Invariant($"C={tip.C}");
+            return FormattableString.Invariant($"C={tip.AngleC}");
         }
 
         return string.Empty;
