@@ -14,7 +14,7 @@ public sealed class ModelAndExampleTests : TempFolderTest
 
         Assert.Equal("T2A90B-45", tip.Name);
         Assert.Equal("T3", plain.Name);
-        Assert.Equal("P1, TP20, Tips=[T2A90B-45 Qualified=True, T3 Qualified=False])", probe.ToString());
+        Assert.Equal("P1, TP20, Tips=[T2A90B-45 Qualified=True, T3 Qualified=False]", probe.ToString());
         tip.Name = "FRONT";
         Assert.Equal("FRONT", tip.Name);
         tip.Name = null!;

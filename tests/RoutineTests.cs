@@ -71,6 +71,9 @@ public sealed class RoutineTests : TempFolderTest
         Assert.Equal("IN_ROUTINES", probe.ProbeName);
         Assert.Equal(["TIP1", "TIP3"], probe.TipPositions.Select(tip => tip.Name));
         Assert.Equal(["TIP1", "TIP3"], probe.TipItemNames);
+        // A routine that uses none of the file's tips keeps none of its dates either.
+        string noneUsed = new FileWriter().Record("LOADPROBE/FIXED1").Record("TIP/TIP9").Write(PathOf("routines", "R9.PRG"));
+        Assert.Empty(ParserFactory.CreateRoutineParser(noneUsed, PathOf("probes"), 13).Single().SavedDateTimes);
     }
 
     [Fact]

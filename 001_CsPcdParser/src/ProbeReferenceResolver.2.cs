@@ -182,8 +182,8 @@ internal static class ProbeReferenceResolver
                 .ToList();
         }
 
-        // Refresh SavedDateTimes from filtered tips
-        if (info.TipPositions.Count > 0)
+        // Refresh SavedDateTimes from filtered tips; none left clears them
+        if (info.TipPositions.Count > 0 || info.SavedDateTimes.Count > 0)
         {
             info.SavedDateTimes = info.TipPositions
                 .Select(FormatTipDateTime)

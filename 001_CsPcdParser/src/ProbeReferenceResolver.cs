@@ -208,9 +208,10 @@ internal static class ProbeReferenceResolver
                 .ToList();
         }
 
-        if (info.TipPositions.Count > 0)
+        if (info.TipPositions.Count > 0 || info.SavedDateTimes.Count > 0)
         {
             // Tips without a date add "N/A", and repeated date-time strings collapse to one entry.
+            // If no positions remain, the dates become empty.
             info.SavedDateTimes = info.TipPositions
                 .Select(FormatTipDateTime)
                 .Where(s => !string.IsNullOrWhiteSpace(s))

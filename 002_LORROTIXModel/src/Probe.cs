@@ -27,6 +27,6 @@ namespace LORROTIX.Model
         /// <summary>
         /// Tips render through Tip.ToString; an empty list shows as "Tips=[]".
         /// </summary>
-        public override string ToString() { return $"{this.Id}, {this.SensorType}, Tips=[{string.Join(", ", this.Tips)}])"; }
+        public override string ToString() { return $"{this.Id}, {this.SensorType}, Tips=[{string.Join(", ", this.Tips)}]"; }
     }
 }

@@ -291,6 +291,16 @@ public static class ProbeDebugDumper
             return string.Format(CultureInfo.InvariantCulture, "A={0} B={1}", tip.AngleA, tip.AngleB);
         }
 
+        if (hasA && hasC)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "A={0} C={1}", tip.AngleA, tip.AngleC);
+        }
+
+        if (hasB && hasC)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "B={0} C={1}", tip.AngleB, tip.AngleC);
+        }
+
         if (hasA)
         {
             return string.Format(CultureInfo.InvariantCulture, "A={0}", tip.AngleA);

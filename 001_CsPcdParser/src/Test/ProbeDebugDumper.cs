@@ -296,6 +296,16 @@ public static class ProbeDebugDumper
             return FormattableString.Invariant($"A={tip.AngleA} B={tip.AngleB}");
         }
 
+        if (hasA && hasC)
+        {
+            return FormattableString.Invariant($"A={tip.AngleA} C={tip.AngleC}");
+        }
+
+        if (hasB && hasC)
+        {
+            return FormattableString.Invariant($"B={tip.AngleB} C={tip.AngleC}");
+        }
+
         if (hasA)
         {
             return FormattableString.Invariant($"A={tip.AngleA}");
