@@ -96,11 +96,10 @@ internal static class AlignmentReferenceResolver
 			return Array.Empty<string>();
 		}
 
-		var alignments = new List<string>();
 		// Names are merged case-insensitively, sorted and resolved one by one. A name missing from
 		// its chosen folder is dropped, so under order 1 a file found only in the shared folder
 		// never appears.
-		alignments.AddRange(currentFiles.Keys
+		return currentFiles.Keys
 			.Concat(specifiedFiles.Keys)
 			.Distinct(StringComparer.OrdinalIgnoreCase)
 			.OrderBy(fileName => fileName, StringComparer.OrdinalIgnoreCase)
@@ -115,9 +114,9 @@ internal static class AlignmentReferenceResolver
 
 				return ResolveAlignmentPath(classified, routinePath, alignmentsPath);
 			})
-			.Where(path => !string.IsNullOrWhiteSpace(path)));
-
-		return alignments.AsReadOnly();
+			.Where(path => !string.IsNullOrWhiteSpace(path))
+			.ToList()
+			.AsReadOnly();
 	}
 
 	private static Dictionary<string, string> GetAlignmentFilesByName(string directory)

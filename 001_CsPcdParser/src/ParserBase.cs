@@ -38,12 +38,12 @@ public abstract class ParserBase<TResult>
 	{
 		ArgumentNullException.ThrowIfNull(filePaths);
 
-		var results = new List<TResult>();
 		// Blank paths are skipped silently, and the results keep the input order.
-		results.AddRange(filePaths
+		return filePaths
 			.Where(path => !string.IsNullOrWhiteSpace(path))
-			.Select(ParseFile));
-		return results.AsReadOnly();
+			.Select(ParseFile)
+			.ToList()
+			.AsReadOnly();
 	}
 
 	public virtual Task<IReadOnlyList<TResult>> ParseFilesAsync(

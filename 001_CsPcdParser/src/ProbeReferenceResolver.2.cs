@@ -119,7 +119,7 @@ internal static class ProbeReferenceResolver
             }
         }
 
-        return new ReadOnlyListView<string>(visible);
+        return visible.AsReadOnly();
     }
 
     public static IReadOnlyList<ProbeParser.PrbProbeInfo> GetAvailableProbesFromSearchPaths(
@@ -139,7 +139,7 @@ internal static class ProbeReferenceResolver
 
         // Every visible file is parsed with one shared parser. The result keeps the order of the
         // visible paths.
-        return new ReadOnlyListView<ProbeParser.PrbProbeInfo>(visiblePaths.Select(path => parser.ParseFile(path)).ToList());
+        return visiblePaths.Select(path => parser.ParseFile(path)).ToList().AsReadOnly();
     }
 
     public static ProbeParser.PrbProbeInfo CreateEmptyProbeInfo(string probeFileName, string probeName)
@@ -260,7 +260,7 @@ internal static class ProbeReferenceResolver
             MergeInto(existing, probe);
         }
 
-        return new ReadOnlyListView<ProbeParser.PrbProbeInfo>(orderedKeys.Select(key => merged[key]).ToList());
+        return orderedKeys.Select(key => merged[key]).ToList().AsReadOnly();
     }
 
     private static Dictionary<string, string> GetProbeFilesByName(string directory)

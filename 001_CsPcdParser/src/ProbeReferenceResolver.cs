@@ -124,11 +124,10 @@ internal static class ProbeReferenceResolver
             return Array.Empty<string>();
         }
 
-        var paths = new List<string>();
         // Builds the union of file names from both folders, sorted case-insensitively, so each
         // name is resolved exactly once. For example, if A.PRB exists only in the current folder
         // and the code is 3, ResolveProbePath returns empty and A.PRB is filtered out.
-        paths.AddRange(currentFiles.Keys
+        return currentFiles.Keys
             .Concat(specifiedFiles.Keys)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(fileName => fileName, StringComparer.OrdinalIgnoreCase)
@@ -136,8 +135,9 @@ internal static class ProbeReferenceResolver
                 classified,
                 currentFiles.TryGetValue(fileName, out var cur) ? cur : string.Empty,
                 specifiedFiles.TryGetValue(fileName, out var spec) ? spec : string.Empty))
-            .Where(path => !string.IsNullOrWhiteSpace(path)));
-        return new ReadOnlyListView<string>(paths);
+            .Where(path => !string.IsNullOrWhiteSpace(path))
+            .ToList()
+            .AsReadOnly();
     }
 
     public static IReadOnlyList<PrbProbeInfo> GetAvailableProbesFromSearchPaths(
@@ -156,10 +156,8 @@ internal static class ProbeReferenceResolver
 
         // The two optional values default to -1 and are passed to the parser factory unchanged.
         var parser = ParserFactory.CreateProbeParser(calibDeltaDaysInSeconds, calibDeltaHoursInSeconds);
-        var probes = new List<PrbProbeInfo>();
         // Parses one file per visible path, keeping the sorted order of the paths.
-        probes.AddRange(probePaths.Select(path => parser.ParseFile(path)));
-        return new ReadOnlyListView<PrbProbeInfo>(probes);
+        return probePaths.Select(path => parser.ParseFile(path)).ToList().AsReadOnly();
     }
 
     public static PrbProbeInfo CreateEmptyProbeInfo(string probeFileName, string probeName)
@@ -289,9 +287,7 @@ internal static class ProbeReferenceResolver
             MergeInto(existing, probe);
         }
 
-        var result = new List<PrbProbeInfo>();
-        result.AddRange(order.Select(key => merged[key]));
-        return new ReadOnlyListView<PrbProbeInfo>(result);
+        return order.Select(key => merged[key]).ToList().AsReadOnly();
     }
 
     private static Dictionary<string, string> GetProbeFilesByName(string directory)

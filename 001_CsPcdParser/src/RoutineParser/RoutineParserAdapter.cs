@@ -24,13 +24,13 @@ public sealed class RoutineParserAdapter : ParserBase<RoutineInfo>
     {
         ArgumentNullException.ThrowIfNull(filePaths);
         
-        var results = new List<RoutineInfo>();
         // Blank entries are dropped first; a missing or unreadable file still throws out of
         // ParseFile and ends the whole batch.
-        results.AddRange(filePaths
+        return filePaths
             .Where(p => !string.IsNullOrWhiteSpace(p))
-            .Select(RoutineParser.ParseFile));
-        return new ReadOnlyListView<RoutineInfo>(results);
+            .Select(RoutineParser.ParseFile)
+            .ToList()
+            .AsReadOnly();
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public sealed class RoutineParserAdapter : ParserBase<RoutineInfo>
         // If any parse fails, reading t.Result throws an AggregateException from the continuation;
         // results keep the input order whatever order the tasks finish in.
         return Task.WhenAll(tasks)
-            .ContinueWith(t => (IReadOnlyList<RoutineInfo>)new ReadOnlyArrayView<RoutineInfo>(t.Result.ToArray()), 
+            .ContinueWith<IReadOnlyList<RoutineInfo>>(t => Array.AsReadOnly(t.Result),
                 cancellationToken);
     }
 }
