@@ -179,10 +179,10 @@ public static class AssignmentParser
             // The count is a single byte, so a record holds at most 255 UTF-16 characters.
             int charCount = bytes[position + 3];
             // Size in bytes: 4 header bytes plus 2 per character. A count of 3 gives 10 bytes.
-            int totalChars = 4 + 2 * charCount;
+            int totalBytes = 4 + 2 * charCount;
 
             // A record that would run past the end of the file is skipped, and the scan goes on.
-            if (position + totalChars > length)
+            if (position + totalBytes > length)
                 continue;
 
             string value = charCount == 0

@@ -285,7 +285,7 @@ namespace CsPcdParser.Examples
             {
                 Console.WriteLine($"{info.FileName}: {info.ProbeCount} Probe(s), {info.TipCount} Tip(s)");
 
-                // The order of Probes.Values depends on the dictionary type that ProbeParser uses.
+                // The order of Probes.Values depends on the dictionary type that RoutineParser uses.
                 foreach (var probe in info.Probes.Values)
                 {
                     Console.WriteLine($"  - {probe.Name} ({(probe.IsWrist ? "Wrist" : "Fix")}): {string.Join(", ", probe.Tips)}");

@@ -7,28 +7,26 @@ namespace CsPcdParser.ProbeParser
     /// </summary>
     public sealed class ProbeParserAdapter : ParserBase<PrbProbeInfo>
     {
-        private readonly int _calibDeltaFromTodayInDays;
-        private readonly int _calibDeltaInProbeFileInHours;
+        private readonly int _calibDeltaDaysInSeconds;
+        private readonly int _calibDeltaHoursInSeconds;
 
         /// <summary>
-        /// Both values are passed unchanged to ProbeParser, with -1 as the default. The field names
-        /// and parameter names describe different units, so check ProbeParser before changing
-        /// either one.
+        /// Both values are passed unchanged to ProbeParser, with -1 as the default.
         /// </summary>
         public ProbeParserAdapter(int calibDeltaDaysInSeconds = -1, int calibDeltaHoursInSeconds = -1)
         {
-            _calibDeltaFromTodayInDays = calibDeltaDaysInSeconds;
-            _calibDeltaInProbeFileInHours = calibDeltaHoursInSeconds;
+            _calibDeltaDaysInSeconds = calibDeltaDaysInSeconds;
+            _calibDeltaHoursInSeconds = calibDeltaHoursInSeconds;
         }
 
         public override PrbProbeInfo ParseFile(string filePath)
         {
-            return ProbeParser.ParseFile(filePath, _calibDeltaFromTodayInDays, _calibDeltaInProbeFileInHours);
+            return ProbeParser.ParseFile(filePath, _calibDeltaDaysInSeconds, _calibDeltaHoursInSeconds);
         }
 
         public override IReadOnlyList<PrbProbeInfo> ParseFolder(string folderPath)
         {
-            return ProbeParser.ParseFolder(folderPath, _calibDeltaFromTodayInDays, _calibDeltaInProbeFileInHours);
+            return ProbeParser.ParseFolder(folderPath, _calibDeltaDaysInSeconds, _calibDeltaHoursInSeconds);
         }
 
         /// <summary>

@@ -136,7 +136,7 @@ public sealed partial class RoutineParser
         // Drops a trailing odd byte so the text is a whole number of UTF-16 code units; character
         // index k then maps back to byte 2*k.
         int strLength = byteLength - (byteLength % 2);
-        string? fullText = Encoding.Unicode.GetString(bytes, 0, strLength);
+        string fullText = Encoding.Unicode.GetString(bytes, 0, strLength);
         List<(int Position, string Value)> cpcdCommands = new();
 
         foreach (Match match in CpcdCommandPattern().Matches(fullText))

@@ -1,7 +1,7 @@
 namespace CsPcdParser.RoutineParser;
 
 /// <summary>
-/// Adapter that makes RoutineParser conform to IParser contract.
+/// ParserBase adapter for RoutineParser.
 /// </summary>
 public sealed class RoutineParserAdapter : ParserBase<RoutineInfo>
 {

@@ -586,7 +586,7 @@ public static class ProbeDebugDumper
             double diameter = BitConverter.ToDouble(bytes, candidateOffset);
             // Only diameters greater than 0 and below 1000 are reported. NaN fails both
             // comparisons and gives null.
-            return diameter > 0 && diameter < 1000 ? diameter : (double?)null;
+            return diameter > 0 && diameter < 1000 ? diameter : null;
         }
         catch
         {

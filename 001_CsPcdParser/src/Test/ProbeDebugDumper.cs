@@ -349,8 +349,8 @@ public static class ProbeDebugDumper
     /// </summary>
     private static List<string> ExtractUnicodeStrings(byte[] bytes)
     {
-        var asciiText = Encoding.Unicode.GetString(bytes);
-        return Regex.Matches(asciiText, @"[ -~]{4,}")
+        var unicodeText = Encoding.Unicode.GetString(bytes);
+        return Regex.Matches(unicodeText, @"[ -~]{4,}")
             .Cast<Match>()
             .Select(match => match.Value)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -430,8 +430,8 @@ public static class ProbeDebugDumper
             return false;
         }
 
-        var aHeedStep = value / 2.5;
-        return Math.Abs(aHeedStep - Math.Round(aHeedStep)) < 0.0001;
+        var steps = value / 2.5;
+        return Math.Abs(steps - Math.Round(steps)) < 0.0001;
     }
 
     /// <summary>

@@ -118,10 +118,9 @@ public static partial class RoutineDebugDumper
     private static List<PascalRecord> ExtractPascalRecords(byte[] bytes)
     {
         var records = new List<PascalRecord>();
-        int lastSearchOffset = bytes.Length;
         // The whole file is decoded once as UTF-16LE, dropping a trailing odd byte, so a match's
         // char index times two gives its byte offset in the file.
-        string fullText = Encoding.Unicode.GetString(bytes, 0, lastSearchOffset - (lastSearchOffset % 2));
+        string fullText = Encoding.Unicode.GetString(bytes, 0, bytes.Length - (bytes.Length % 2));
         var commandMatches = new List<(int ByteOffset, string CommandName)>();
         foreach (Match match in CpcdCommandPattern().Matches(fullText)) commandMatches.Add((match.Index * 2, match.Groups[1].Value));
         int nextCommandIdx = 0;
@@ -146,9 +145,9 @@ public static partial class RoutineDebugDumper
             string commandName = string.Empty;
             // Only the first record after a given command carries its name, later records before
             // the next command get an empty name, and a record before any command match has none.
-            if (nextCommandIdx < commandMatches.Count && commandMatches[nextCommandIdx].Item1 < i && nextCommandIdx != lastCommandIndex)
+            if (nextCommandIdx < commandMatches.Count && commandMatches[nextCommandIdx].ByteOffset < i && nextCommandIdx != lastCommandIndex)
             {
-                commandName = commandMatches[nextCommandIdx].Item2;
+                commandName = commandMatches[nextCommandIdx].CommandName;
                 lastCommandIndex = nextCommandIdx;
             }
             // Control characters are stripped from the value, while Position keeps the marker
